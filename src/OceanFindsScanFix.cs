@@ -63,7 +63,7 @@ static class OceanFindsScanFix
     var keep = AccessTools.TypeByName("OceanFinds.Keep");
     var finds = AccessTools.TypeByName("OceanFinds.Finds");
     if (keep == null || finds == null) return null;
-    var version = Chainloader.PluginInfos.TryGetValue("exampleauthor.OceanFinds", out var info)
+    var version = Chainloader.PluginInfos.TryGetValue("bruceirons.OceanFinds", out var info)
       ? info.Metadata.Version.ToString() : "?";
     if (version != VerifiedVersion)
     {

@@ -422,7 +422,7 @@ internal sealed class VulkanNearbyMaterials : IDisposable
     /// <summary>
     /// Water slots copy the material of the nearest visible vanilla water surface instead of the
     /// source. Other kinds look up a usable shader by the source shader's name, or the sprite
-    /// shader for particles, and copy onto it. Ground materials that are opaque and textured can
+    /// shader for particles, and copy onto it. Compatible materials that are opaque and textured can
     /// fall back to a mapped Standard copy.
     /// </summary>
     private Material GetReplacement(Material source, NearbyMaterialKind kind, Vector3 position, out string detail)
@@ -454,7 +454,7 @@ internal sealed class VulkanNearbyMaterials : IDisposable
         }
         else detail = "no-compatible-shader";
 
-        if (kind == NearbyMaterialKind.Ground && IsOpaqueTextured(source))
+        if (kind == NearbyMaterialKind.Compatible && IsOpaqueTextured(source))
         {
             var standard = Resolve("Standard");
             if (standard != null && standard)

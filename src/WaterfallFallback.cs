@@ -442,6 +442,48 @@ namespace Ryverheim {
 		}
 
 		/// <summary>
+		/// True when the sheet (false) or mist (true) fallback material is usable. Otherwise the
+		/// preferred shaders are tried in order, with Shader.Find first and then among all loaded
+		/// shaders; mist copies a loaded water particle material on that shader when there is one.
+		/// A failure lists the loaded shaders once, warns once per kind and waits 5 s.
+		/// </summary>
+		private static bool Ensure(bool particles) {
+			if (Usable(particles ? mist : sheet)) return true;
+			if (Time.time < (particles ? retryMistAt : retrySheetAt)) return false;
+			string failure = "no supported shader";
+			var names = particles ? MistShaders : SheetShaders;
+			var shaders = Resources.FindObjectsOfTypeAll<Shader>();
+			bool Try(Shader shader) {
+				if (!Supported(shader)) return false;
+				var template = particles ? Resources.FindObjectsOfTypeAll<Material>()
+						.FirstOrDefault(material => Usable(material)
+						&& material.shader == shader && IsWaterParticle(material.name))
+						: null;
+				return TryMakeMaterial(shader, template, particles, ref failure);
+			}
+			foreach (var name in names)
+				if (Try(Shader.Find(name))) return true;
+			foreach (var name in names)
+				if (Try(shaders.FirstOrDefault(candidate => Supported(candidate)
+						&& candidate.name == name))) return true;
+			if (!listedShaders) {
+				listedShaders = true;
+				log.LogInfo("Loaded shaders: " + string.Join(", ", shaders.Select(
+						shader => shader.name + (Supported(shader) ? "" : " (unsupported)"))));
+			}
+			if (particles) {
+				if (!warnedMist) log.LogWarning("Waterfall mist/spray fallback unavailable: " + failure);
+				warnedMist = true;
+				retryMistAt = Time.time + 5f;
+			} else {
+				if (!warnedSheet) log.LogWarning("Waterfall sheet fallback unavailable: " + failure);
+				warnedSheet = true;
+				retrySheetAt = Time.time + 5f;
+			}
+			return false;
+		}
+
+		/// <summary>
 		/// Case-insensitive substring test on any of four words, so a name like "SplashFX" matches.
 		/// </summary>
 		private static bool IsWaterParticle(string name) => name.IndexOf("water",
@@ -800,9 +842,9 @@ namespace Ryverheim {
 								noise[edgeSource * resolution + column]
 								.Veil, v, edge);
 						pixels[row * resolution + column] = new Color(
-								0.86f * animated.FoamLight,
-								0.95f * animated.FoamLight,
-								animated.FoamLight, animated.Alpha);
+								0.86f * animated.Tint,
+								0.95f * animated.Tint,
+								animated.Tint, animated.Highlight);
 					}
 				}
 				frames[frame] = new Texture2D(resolution, resolution,
