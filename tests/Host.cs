@@ -58,6 +58,21 @@ internal sealed class Host : IDisposable
         return new GameObject("Player").AddComponent<Player>();
     }
 
+    /// <summary>A flat 10 m square at position with one material on the given shader.</summary>
+    internal static MeshRenderer Quad(string name, Vector3 position, string shader)
+    {
+        var obj = new GameObject(name);
+        obj.transform.position = position;
+        var mesh = new Mesh { name = name };
+        mesh.vertices = new[] { new Vector3(-5, 0, -5), new Vector3(5, 0, -5), new Vector3(-5, 0, 5), new Vector3(5, 0, 5) };
+        mesh.triangles = new[] { 0, 2, 1, 1, 2, 3 };
+        mesh.RecalculateBounds();
+        obj.AddComponent<MeshFilter>().sharedMesh = mesh;
+        var renderer = obj.AddComponent<MeshRenderer>();
+        renderer.sharedMaterial = new Material(Shader.Find(shader)) { name = name + "_mat" };
+        return renderer;
+    }
+
     internal RyverheimPlugin Load(params Assembly[] mods)
     {
         Chainloader.Load(mods.Append(typeof(RyverheimPlugin).Assembly));
