@@ -16,12 +16,13 @@ public class WaterfallTests
     private const string Native = "[Compatibility]\nVulkanWaterfallNativeSheet = true\n";
     private const string Owner = "ryverheim.physics.riversandlakes.waterfalls";
 
-    /// <summary>Plans one waterfall per top with the mod, as the world does, and returns their plans.</summary>
-    private static FallPlan[] Falls(params Vector3[] tops)
+    /// <summary>The game's world with one waterfall planned per top, and the plug-in loaded with the mod.</summary>
+    private static Player Start(Host host, params Vector3[] tops)
     {
-        var plans = tops.Select(top => new FallPlan { Top = top }).ToArray();
-        PlanVolumeManager.Falls.AddRange(plans);
-        return plans;
+        var player = host.World();
+        PlanVolumeManager.Falls.AddRange(tops.Select(top => new FallPlan { Top = top }));
+        host.Load(Host.RiversAndLakes);
+        return player;
     }
 
     private static T[] All<T>(string name) where T : Component =>
@@ -37,9 +38,7 @@ public class WaterfallTests
     public void OnVulkanTheModsWaterfallsUseTheFallbacks()
     {
         using var host = new Host("", "-force-vulkan");
-        host.World();
-        Falls(new Vector3(0, 8, 10));
-        host.Load(Host.RiversAndLakes);
+        Start(host, new Vector3(0, 8, 10));
         host.Run(1);
         Assert.Contains("Vulkan waterfall compatibility ready for RiversAndLakes 1.2.1.", host.Log);
         Assert.Contains("Selected waterfall sheet shader: Legacy Shaders/Transparent/Diffuse", host.Log);
@@ -63,9 +62,7 @@ public class WaterfallTests
     public void NothingIsPatchedOffVulkanInBatchModeOrWhenSwitchedOff(string config, params string[] commandLine)
     {
         using var host = new Host(config, commandLine);
-        host.World();
-        Falls(new Vector3(0, 8, 10));
-        host.Load(Host.RiversAndLakes);
+        Start(host, new Vector3(0, 8, 10));
         host.Run(6);
         Assert.Empty(Host.Patched(Owner));
         Assert.DoesNotContain("Ryverheim waterfall", host.Log);
@@ -114,7 +111,7 @@ public class WaterfallTests
     {
         using var host = new Host("", "-force-vulkan");
         host.World();
-        Falls(new Vector3(0, 8, 10));
+        PlanVolumeManager.Falls.Add(new FallPlan { Top = new Vector3(0, 8, 10) });
         var other = new Harmony("tests.other-mod");
         other.Patch(AccessTools.Method(typeof(WaterfallSheets), "Spawn"), transpiler: new HarmonyMethod(typeof(WaterfallTests), nameof(AskTwice)));
         try
@@ -135,9 +132,7 @@ public class WaterfallTests
     public void OnlyTheFallbacksCountAsSharedSoAReleaseKeepsThem()
     {
         using var host = new Host("", "-force-vulkan");
-        host.World();
-        Falls(new Vector3(0, 8, 10), new Vector3(10, 8, 10));
-        host.Load(Host.RiversAndLakes);
+        Start(host, new Vector3(0, 8, 10), new Vector3(10, 8, 10));
         host.Run(1);
         var sheet = All<MeshRenderer>("waterfall_sheet")[1].sharedMaterial;
         var mist = All<ParticleSystemRenderer>("waterfall_mist")[1].sharedMaterial;
@@ -153,9 +148,7 @@ public class WaterfallTests
     public void NativeBandsAreBuiltAnimatedAndHideTheSheet()
     {
         using var host = new Host(Native, "-force-vulkan");
-        host.World();
-        Falls(new Vector3(0, 8, 10));
-        host.Load(Host.RiversAndLakes);
+        Start(host, new Vector3(0, 8, 10));
         host.Run(1);
         var sheet = All<MeshRenderer>("waterfall_sheet").Single();
         var band = Under<MeshRenderer>(sheet.gameObject, "ryverheim_waterfall_band_sheet");
@@ -172,9 +165,7 @@ public class WaterfallTests
     public void ReleasedOrClearedSheetsDropTheirBands()
     {
         using var host = new Host(Native, "-force-vulkan");
-        host.World();
-        Falls(new Vector3(0, 8, 10), new Vector3(10, 8, 10));
-        host.Load(Host.RiversAndLakes);
+        Start(host, new Vector3(0, 8, 10), new Vector3(10, 8, 10));
         host.Run(1);
         var bands = new[] { 0, 1 }.Select(fall => Under<MeshRenderer>(Root(fall), "ryverheim_waterfall_band_sheet")).ToArray();
         Assert.All(bands, band => Assert.True(band));
@@ -191,9 +182,7 @@ public class WaterfallTests
     public void TheOriginalSheetIsHiddenAsConfigured(string hide, bool shown)
     {
         using var host = new Host($"[Compatibility]\nVulkanWaterfallHideOriginalSheet = {hide}\n", "-force-vulkan");
-        host.World();
-        Falls(new Vector3(0, 8, 10));
-        host.Load(Host.RiversAndLakes);
+        Start(host, new Vector3(0, 8, 10));
         host.Run(4);
         Assert.Equal(shown, All<MeshRenderer>("waterfall_sheet").Single().enabled);
     }
@@ -202,9 +191,7 @@ public class WaterfallTests
     public void ABrokenBandBindingIsRepaired()
     {
         using var host = new Host(Native, "-force-vulkan");
-        host.World();
-        Falls(new Vector3(0, 8, 10));
-        host.Load(Host.RiversAndLakes);
+        Start(host, new Vector3(0, 8, 10));
         host.Run(1);
         var band = All<MeshRenderer>("ryverheim_waterfall_band_sheet").Single();
         var material = band.sharedMaterial;
@@ -222,9 +209,7 @@ public class WaterfallTests
     public void TheRendererAuditListsSheetsBandsAndNearbyRenderers()
     {
         using var host = new Host(Native, "-force-vulkan");
-        host.World();
-        Falls(new Vector3(0, 8, 10), new Vector3(500, 8, 500));
-        host.Load(Host.RiversAndLakes);
+        Start(host, new Vector3(0, 8, 10), new Vector3(500, 8, 500));
         host.Run(4.5);
         Assert.DoesNotContain("Renderer audit", host.Log);
         host.Run(1);
@@ -240,9 +225,7 @@ public class WaterfallTests
     public void ExtrasFollowTheNearestTwoAndEmitWithin30m()
     {
         using var host = new Host(Native + "WaterfallParallaxBands = true\nWaterfallImpactFoam = true\nWaterfallCascadeFoam = true\n", "-force-vulkan");
-        var player = host.World();
-        Falls(new Vector3(0, 8, 10), new Vector3(0, 8, 20), new Vector3(0, 8, -25));
-        host.Load(Host.RiversAndLakes);
+        var player = Start(host, new Vector3(0, 8, 10), new Vector3(0, 8, 20), new Vector3(0, 8, -25));
         string[] Extras(int fall) => new[] { "ryverheim_waterfall_veil", "ryverheim_waterfall_impact_foam", "ryverheim_waterfall_cascade_foam" }
             .Where(name => Under<Transform>(Root(fall), name)).ToArray();
         bool Emitting(int fall) => Under<ParticleSystem>(Root(fall), "ryverheim_waterfall_impact_foam").emission.enabled;
