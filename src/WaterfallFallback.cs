@@ -329,9 +329,10 @@ namespace Ryverheim {
 			if (!usedSheet || !sheet) return;
 			if (sheet.shader && sheet.shader.name == SpriteShaderName && streaks
 					&& sheetBase is not null && streaks.isReadable) {
-				// Scrolls a full cycle about every 1.54 s: at Time.time = 1, Repeat(0.65, 1) =
-				// 0.65 and 0.65 * 64 = 41.6, giving row 41; the modulo keeps the index below 64.
-				int row = (int)(Mathf.Repeat(Time.time * 0.65f, 1f) * 64) % 64;
+				// Scrolls a full cycle about every 1.54 s, the same way as the texture offset below:
+				// at Time.time = 1, Repeat(-0.65, 1) = 0.35 and 0.35 * 64 = 22.4, giving row 22;
+				// the modulo keeps the index below 64.
+				int row = (int)(Mathf.Repeat(-Time.time * 0.65f, 1f) * 64) % 64;
 				// Skips the texture upload when the shift has not changed since the last frame.
 				if (row == sheetRow) return;
 				sheetRow = row;

@@ -55,6 +55,25 @@ public class WaterfallTests
         Assert.NotEqual(offset, sheet.GetTextureOffset("_MainTex"));
     }
 
+    [Fact]
+    public void OnSpritesTheSheetStreaksRunDownTheTextureAsTheOffsetDoes()
+    {
+        using var host = new Host("", "-force-vulkan");
+        host.World();
+        Object.Destroy(Shader.Find("Legacy Shaders/Transparent/Diffuse"));
+        Object.Destroy(Shader.Find("Unlit/Transparent"));
+        PlanVolumeManager.Falls.Add(new FallPlan { Top = new Vector3(0, 8, 10) });
+        host.Load(Host.RiversAndLakes);
+        host.Run(1);
+        var streaks = (Texture2D)All<MeshRenderer>("waterfall_sheet").Single().sharedMaterial.GetTexture("_MainTex");
+        var before = streaks.GetPixels32();
+        host.Run(0.1);
+        var after = streaks.GetPixels32();
+        // The offset path samples v - 0.65 t, so a streak moves to higher rows: 0.1 s is about 4 rows.
+        bool Moved(int rows) => Enumerable.Range(0, 64 * 64).All(i => after[i].Equals(before[(i + (64 - rows) * 64) % (64 * 64)]));
+        Assert.Contains(Enumerable.Range(1, 8), Moved);
+    }
+
     [Theory]
     [InlineData("")]
     [InlineData("", "-force-vulkan", "-batchmode")]
