@@ -59,11 +59,9 @@ public class WaterfallTests
     public void OnSpritesTheSheetStreaksRunDownTheTextureAsTheOffsetDoes()
     {
         using var host = new Host("", "-force-vulkan");
-        host.World();
         Object.Destroy(Shader.Find("Legacy Shaders/Transparent/Diffuse"));
         Object.Destroy(Shader.Find("Unlit/Transparent"));
-        PlanVolumeManager.Falls.Add(new FallPlan { Top = new Vector3(0, 8, 10) });
-        host.Load(Host.RiversAndLakes);
+        Start(host, new Vector3(0, 8, 10));
         host.Run(1);
         var streaks = (Texture2D)All<MeshRenderer>("waterfall_sheet").Single().sharedMaterial.GetTexture("_MainTex");
         var before = streaks.GetPixels32();
