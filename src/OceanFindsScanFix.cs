@@ -224,7 +224,7 @@ static class OceanFindsScanFix
   static void RefreshKeep(ZDOMan manager, bool scan, bool audit)
   {
     List<ZDOID> found;
-    HashSet<string> set;
+    HashSet<string> firedMarks;
     var sw = System.Diagnostics.Stopwatch.StartNew();
     bool seeded;
     int candidates;
@@ -249,7 +249,7 @@ static class OceanFindsScanFix
       if (!scan) return;
 
       found = new List<ZDOID>();
-      set = keepCandidates.Count > 0 ? fired() : null;
+      firedMarks = keepCandidates.Count > 0 ? fired() : null;
       // Ids with neither marker at 1 leave the index; the others stay and are reported when the
       // zdo exists and its raid or haul mark is not among the fired ones. With an empty index the
       // predicate never runs, so a null set is never read.
@@ -260,7 +260,7 @@ static class OceanFindsScanFix
         if (!raid && !haul) return true;
         var zdo = manager.GetZDO(id);
         if (zdo != null &&
-            ((raid && !set.Contains(raidMark(zdo))) || (haul && !set.Contains(haulMark(zdo)))))
+            ((raid && !firedMarks.Contains(raidMark(zdo))) || (haul && !firedMarks.Contains(haulMark(zdo)))))
           found.Add(id);
         return false;
       });

@@ -243,8 +243,8 @@ internal sealed class VulkanNearbyMaterials : IDisposable
             // Per-axis gap between the two boxes, clamped to zero where they overlap. For example,
             // a waterfall max x of 10 and a renderer min x of 15 give a gap vector of (5,0,0),
             // whose squared length 25 is within the 1600 limit.
-            var x = Vector3.Max(Vector3.zero, Vector3.Max(waterfall.min - bounds.max, bounds.min - waterfall.max));
-            if (x.sqrMagnitude > RadiusSquared) continue;
+            var gap = Vector3.Max(Vector3.zero, Vector3.Max(waterfall.min - bounds.max, bounds.min - waterfall.max));
+            if (gap.sqrMagnitude > RadiusSquared) continue;
             nearFall = true;
             break;
         }

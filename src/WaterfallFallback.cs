@@ -114,7 +114,7 @@ namespace Ryverheim {
 		/// Index of the foam frame last bound to bandMaterial; -1 makes AnimateBands bind on its
 		/// next call.
 		/// </summary>
-		private static int bandRow = -1;
+		private static int bandFrame = -1;
 		/// <summary>
 		/// Times in realtimeSinceStartup seconds: sheets refresh every 3 s, bindings are checked
 		/// every 0.25 s, a failed material build waits 5 s, and the repair summary is logged at
@@ -277,10 +277,10 @@ namespace Ryverheim {
 		/// replacement, keeping the IL stack balanced.
 		/// </summary>
 		private static void Route(Type owner, string method, int parameters,
-				Type bundle, string call, string adapter) {
+				Type callOwner, string call, string adapter) {
 			var source = owner.GetDeclaredMethods().Single(m => m.Name
 					== method && m.GetParameters().Length == parameters);
-			var target = bundle.GetDeclaredMethods().Single(m => m.Name == call);
+			var target = callOwner.GetDeclaredMethods().Single(m => m.Name == call);
 			var patch = AccessTools.DeclaredMethod(typeof(WaterfallFallback),
 					adapter);
 			if (!target.IsStatic || target.ReturnType != patch.ReturnType
@@ -794,7 +794,7 @@ namespace Ryverheim {
 				if (!ReferenceEquals(oldFrames, frames)) DestroyFrames(oldFrames);
 				bandTexture = frames[0];
 				// Forces AnimateBands to bind the current frame on its next call.
-				bandRow = -1;
+				bandFrame = -1;
 				log.LogInfo("Selected waterfall band shader: " + shader.name);
 				return true;
 			} catch (Exception e) {
@@ -815,7 +815,7 @@ namespace Ryverheim {
 		/// </summary>
 		private static void BuildFoamFrames(Texture2D[] frames) {
 			const int resolution = 128;
-			var noise = new (float Foam, float Veil)[resolution
+			var noise = new (float Stream, float Clusters)[resolution
 					* resolution];
 			for (int row = 0; row < resolution; ++row)
 				for (int column = 0; column < resolution; ++column)
@@ -831,17 +831,17 @@ namespace Ryverheim {
 					// CreateBandMesh maps its UVs onto these same rows.
 					bool edge = row >= 91;
 					float v = edge ? (row - 96) / 31f : row / 87f;
-					// Core rows scroll by the offset and edge rows by twice it. For frame 5
-					// (offset 20), core row 30 reads noise row 10 and edge row 100 reads (100 - 40
-					// + 256) % 128 = 60.
-					int core = (row - offset + resolution) % resolution;
-					int edgeSource = (row - offset * 2 + resolution * 2)
+					// The stream scrolls by the offset and the clusters by twice it. For frame 5
+					// (offset 20), row 30 reads the stream of noise row 10, and row 100 reads the
+					// clusters of noise row (100 - 40 + 256) % 128 = 60.
+					int streamRow = (row - offset + resolution) % resolution;
+					int clusterRow = (row - offset * 2 + resolution * 2)
 							% resolution;
 					for (int column = 0; column < resolution; ++column) {
 						var animated = WaterfallBandPattern.Compose(
-								noise[core * resolution + column].Foam,
-								noise[edgeSource * resolution + column]
-								.Veil, v, edge);
+								noise[streamRow * resolution + column].Stream,
+								noise[clusterRow * resolution + column]
+								.Clusters, v, edge);
 						pixels[row * resolution + column] = new Color(
 								0.86f * animated.Tint,
 								0.95f * animated.Tint,
@@ -870,8 +870,8 @@ namespace Ryverheim {
 			// Frame changes swap which pre-baked texture the material shows; no pixels are
 			// rewritten.
 			int frame = WaterfallBandPattern.Frame(now);
-			if (frame == bandRow) return;
-			bandRow = frame;
+			if (frame == bandFrame) return;
+			bandFrame = frame;
 			bandMaterial.SetTexture("_MainTex", foamFrames[frame]);
 		}
 
@@ -895,10 +895,10 @@ namespace Ryverheim {
 			var core = WaterfallSheetData.SelectCore(original.vertexCount,
 					triangles);
 			var packedUv = new List<Vector4>();
-			var models = new List<Vector4>();
+			var closures = new List<Vector4>();
 			var veil = new List<Vector4>();
 			original.GetUVs(0, packedUv);
-			original.GetUVs(1, models);
+			original.GetUVs(1, closures);
 			original.GetUVs(3, veil);
 			var allVertices = original.vertices;
 			var allNormals = original.normals;
@@ -939,8 +939,8 @@ namespace Ryverheim {
 						(row + 0.5f) / 128);
 				// Alpha comes from VertexAlpha with UV0.z and UV1.y; a mesh without a full UV1
 				// passes 0.
-				float closure = models.Count == original.vertexCount
-						? models[source].y : 0;
+				float closure = closures.Count == original.vertexCount
+						? closures[source].y : 0;
 				colors[i] = new Color(1, 1, 1,
 						WaterfallBandPattern.VertexAlpha(packed.z,
 						closure));
@@ -985,8 +985,8 @@ namespace Ryverheim {
 				var bandTransform = bandObject.transform;
 				bandTransform.SetParent(entry.Original.transform, false);
 				bandObject.layer = entry.Original.gameObject.layer;
-				var mesh = bandObject.AddComponent<MeshFilter>();
-				mesh.sharedMesh = bandMesh;
+				var filter = bandObject.AddComponent<MeshFilter>();
+				filter.sharedMesh = bandMesh;
 				var band = bandObject.AddComponent<MeshRenderer>();
 				band.shadowCastingMode = ShadowCastingMode.Off;
 				band.receiveShadows = false;
@@ -1082,7 +1082,7 @@ namespace Ryverheim {
 			if (bandMaterial) UnityEngine.Object.Destroy(bandMaterial);
 			DestroyFrames(foamFrames);
 			bandMaterial = null; bandTexture = null; foamFrames = null;
-			bandRow = -1;
+			bandFrame = -1;
 		}
 
 		/// <summary>
@@ -1464,7 +1464,7 @@ namespace Ryverheim {
 					for (int x = 0; x < width; ++x) {
 						float u = (x + 0.5f) / width, v = (y + 0.5f) / height;
 						float alpha = veil
-								? WaterfallBandPattern.SampleVeil(u, v).Item2
+								? WaterfallBandPattern.SampleVeil(u, v).Highlight
 								: WaterfallEffectsData.SoftFoam(u, v);
 						pixels[y * width + x] = new Color(0.9f, 0.96f, 1f,
 								alpha);
