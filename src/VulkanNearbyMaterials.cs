@@ -28,7 +28,7 @@ internal sealed class VulkanNearbyMaterials : IDisposable
     /// Squared 40 m range, compared against squared distances so no square roots are needed; a
     /// renderer within it of the player or of a waterfall's bounds counts as nearby.
     /// </summary>
-    private const float RadiusSquared = 40f * 40f;
+    private const float RadiusSquared = NearbyMaterialPolicy.Radius * NearbyMaterialPolicy.Radius;
     private readonly ManualLogSource log;
     private readonly bool repairEnabled;
     private readonly Assembly ralAssembly;
@@ -347,7 +347,7 @@ internal sealed class VulkanNearbyMaterials : IDisposable
         var shaderName = shader ? shader.name : "(missing)";
         // Excluding the internal error shader keeps it from counting as an owned shader even if it
         // appears in ralAssets.
-        var ownedShader = shader && shaderName != "Hidden/InternalErrorShader" &&
+        var ownedShader = shader && shaderName != NearbyMaterialPolicy.ErrorShader &&
                           ralAssets.Contains(shader);
         var ownedMaterial = ralAssets.Contains(source);
         var ralShader = shaderName.StartsWith("RiversAndLakes/", StringComparison.Ordinal);
@@ -567,7 +567,7 @@ internal sealed class VulkanNearbyMaterials : IDisposable
             return shader && !NearbyMaterialPolicy.IsBroken(shader.name, shader.isSupported);
         }
 
-        if (string.IsNullOrEmpty(name) || name == "Hidden/InternalErrorShader") return null;
+        if (string.IsNullOrEmpty(name) || name == NearbyMaterialPolicy.ErrorShader) return null;
         var exact = Shader.Find(name);
         if (UsableShader(exact) && exact.name == name) return exact;
         if (loadedShaders == null)

@@ -28,8 +28,7 @@ internal static class WaterfallEffectsData {
   }
 
   internal static bool Emit(float distanceSquared) {
-    // Uses the same 30 as EmissionDistance, compared against 900.
-    return distanceSquared <= 30f * 30f;
+    return distanceSquared <= EmissionDistance * EmissionDistance;
   }
 
   internal static bool TryFoamSeed(

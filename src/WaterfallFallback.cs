@@ -389,7 +389,7 @@ namespace Ryverheim {
 		/// </summary>
 		private static bool Supported(Shader shader) => shader
 				&& shader.isSupported && shader.name
-				!= "Hidden/InternalErrorShader";
+				!= NearbyMaterialPolicy.ErrorShader;
 		private static bool Usable(Material material) => material && Supported(
 				material.shader);
 		/// <summary>
@@ -780,7 +780,7 @@ namespace Ryverheim {
 						|| created.renderQueue < 3000) return false;
 				frames = foamFrames;
 				if (frames is null || frames.Any(texture => !texture)) {
-					frames = new Texture2D[32];
+					frames = new Texture2D[WaterfallBandPattern.FrameCount];
 					BuildFoamFrames(frames);
 				}
 				created.SetTexture("_MainTex", frames[0]);
@@ -814,7 +814,7 @@ namespace Ryverheim {
 		/// frame * 128 / frames.Length, which is 4 rows per frame for 32 frames.
 		/// </summary>
 		private static void BuildFoamFrames(Texture2D[] frames) {
-			const int resolution = 128;
+			const int resolution = WaterfallBandPattern.TextureSize;
 			var noise = new (float Stream, float Clusters)[resolution
 					* resolution];
 			for (int row = 0; row < resolution; ++row)
@@ -830,7 +830,8 @@ namespace Ryverheim {
 					// edge band, with v = (row - 96) / 31, giving 0 at row 96 and 1 at row 127.
 					// CreateBandMesh maps its UVs onto these same rows.
 					bool edge = row >= 91;
-					float v = edge ? (row - 96) / 31f : row / 87f;
+					float v = edge ? (row - WaterfallBandPattern.ApronRow) / 31f
+							: row / (float)WaterfallBandPattern.ToeRow;
 					// The stream scrolls by the offset and the clusters by twice it. For frame 5
 					// (offset 20), row 30 reads the stream of noise row 10, and row 100 reads the
 					// clusters of noise row (100 - 40 + 256) % 128 = 60.
@@ -930,13 +931,14 @@ namespace Ryverheim {
 				// veil mask is set.
 				float v = edge ? Mathf.InverseLerp(minPath, maxPath,
 						packed.y) : Mathf.Clamp01(packed.z + 0.12f * veilMask);
-				float row = edge ? Mathf.Lerp(96, 127, v) : v * 87;
+				float row = edge ? Mathf.Lerp(WaterfallBandPattern.ApronRow, 127, v)
+						: v * WaterfallBandPattern.ToeRow;
 				// The veil uses the raw packed coordinates instead, since its own texture repeats
 				// vertically.
 				uv[i] = subMesh == 1
 						? new Vector2(packed.x * 0.15f, packed.y + 0.31f)
 						: new Vector2(packed.x * 0.12f,
-						(row + 0.5f) / 128);
+						(row + 0.5f) / WaterfallBandPattern.TextureSize);
 				// Alpha comes from VertexAlpha with UV0.z and UV1.y; a mesh without a full UV1
 				// passes 0.
 				float closure = closures.Count == original.vertexCount
@@ -1228,7 +1230,7 @@ namespace Ryverheim {
 			}
 			return candidates.OrderBy(choice => choice.Distance)
 					.ThenBy(choice => choice.Sheet.Bands.GetInstanceID())
-					.Take(2).ToArray();
+					.Take(WaterfallEffectsData.WaterfallLimit).ToArray();
 		}
 
 		private static WaterfallExtraRenderers PrepareWaterfallExtras(
@@ -1357,7 +1359,8 @@ namespace Ryverheim {
 			main.loop = true;
 			main.simulationSpace = ParticleSystemSimulationSpace.Local;
 			main.gravityModifier = 0f;
-			main.maxParticles = cascade ? 8 : 12;
+			main.maxParticles = cascade ? WaterfallEffectsData.CascadeParticleLimit
+					: WaterfallEffectsData.ImpactParticleLimit;
 			main.startLifetime = cascade
 					? new ParticleSystem.MinMaxCurve(0.8f, 1.3f)
 					: new ParticleSystem.MinMaxCurve(0.6f, 0.9f);
