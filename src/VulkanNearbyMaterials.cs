@@ -482,30 +482,30 @@ internal sealed class VulkanNearbyMaterials : IDisposable
         {
             if (kind == NearbyMaterialKind.Water)
             {
-            copy = new Material(source);
+                copy = new Material(source);
             }
             else if (kind == NearbyMaterialKind.Particles)
             {
-            if (MaterialCopy.HasMainTexture(source))
-                copy = MaterialCopy.TryCreate(source, target, mapped, out _);
-            if (!copy)
-            {
-                if (!particleTexture) particleTexture = WaterfallFallback.MakeTexture(true);
-                copy = new Material(target);
-                // A return here still runs finally, which destroys the half-built copy.
-                if (!copy.HasTexture("_MainTex")) return null;
-                copy.SetTexture("_MainTex", particleTexture);
-                if (copy.GetTexture("_MainTex") != particleTexture) return null;
-            }
+                if (MaterialCopy.HasMainTexture(source))
+                    copy = MaterialCopy.TryCreate(source, target, mapped, out _);
+                if (!copy)
+                {
+                    if (!particleTexture) particleTexture = WaterfallFallback.MakeTexture(true);
+                    copy = new Material(target);
+                    // A return here still runs finally, which destroys the half-built copy.
+                    if (!copy.HasTexture("_MainTex")) return null;
+                    copy.SetTexture("_MainTex", particleTexture);
+                    if (copy.GetTexture("_MainTex") != particleTexture) return null;
+                }
 
-            // The queue is read again after setting, so a value the material refuses causes the
-            // copy to be rejected.
-            if (copy.renderQueue < 3000) copy.renderQueue = 3000;
-            if (copy.renderQueue < 3000) return null;
+                // The queue is read again after setting, so a value the material refuses causes
+                // the copy to be rejected.
+                if (copy.renderQueue < 3000) copy.renderQueue = 3000;
+                if (copy.renderQueue < 3000) return null;
             }
             else
             {
-            copy = MaterialCopy.TryCreate(source, target, mapped, out detail);
+                copy = MaterialCopy.TryCreate(source, target, mapped, out detail);
             }
 
             // Also rejects any copy whose shader differs from the requested target.
@@ -627,7 +627,7 @@ internal sealed class VulkanNearbyMaterials : IDisposable
     {
         foreach (var pair in copies)
         {
-            var (vanilla, target, kind) = pair.Key;
+            var (vanilla, _, kind) = pair.Key;
             var copy = pair.Value;
             if (kind == NearbyMaterialKind.Water && vanilla && copy && vanilla != copy &&
                 vanilla.HasFloat(waterTime) && copy.HasFloat(waterTime))

@@ -42,8 +42,8 @@ internal static class WaterfallBandPattern {
 
   private static float Hash(int x, int y, int seed) {
     int value = x * unchecked((int)0x9E3779B9) ^ y * unchecked((int)0x85EBCA6B) ^ seed;
-    value = (value ^ (int)((uint)value >> 16)) * unchecked((int)0x7FEB352D);
-    uint output = unchecked((uint)(value ^ (int)((uint)value >> 15)));
+    value = (value ^ (value >>> 16)) * unchecked((int)0x7FEB352D);
+    uint output = unchecked((uint)(value ^ (value >>> 15)));
     // Keeping only the low 24 bits makes the division exact, giving a value in [0, 1] for each
     // lattice point and seed.
     return (output & 0x00FFFFFF) / 16777215f;

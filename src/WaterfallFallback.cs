@@ -21,7 +21,7 @@ using UnityEngine.Rendering;
 
 namespace Ryverheim {
 	// Route only waterfall paths: the original river shader remains first.
-	internal static partial class WaterfallFallback {
+	internal static class WaterfallFallback {
 		/// <summary>
 		/// Install goes on only when the plugin loaded under this id has the expected version and
 		/// its assembly's manifest module id equals ModuleId; any other build is left unpatched.
@@ -992,8 +992,7 @@ namespace Ryverheim {
 				var band = bandObject.AddComponent<MeshRenderer>();
 				band.shadowCastingMode = ShadowCastingMode.Off;
 				band.receiveShadows = false;
-				band.reflectionProbeUsage = UnityEngine.Rendering
-						.ReflectionProbeUsage.Off;
+				band.reflectionProbeUsage = ReflectionProbeUsage.Off;
 				band.sharedMaterial = bandMaterial;
 				if (band.sharedMaterial != bandMaterial || !Usable(bandMaterial))
 					throw new InvalidOperationException("The waterfall band material could not be assigned.");
